@@ -32,7 +32,7 @@ public sealed partial class MainForm : Form
         {
             string endpoint = RelayRoute.OtherRelay(relay);
             // This one endpoint is skipped while RelayRoute reports it as cooling down.
-            if (endpoint == "wss://fallback-relay.example" && RelayRoute.CloudflareCoolingDown) return;
+            if (endpoint == RelayRoute.CloudflareRelay && RelayRoute.CloudflareCoolingDown) return;
             // The standby counts as verified if a pong arrived in the last 48 seconds, or if it
             // connected under 28 seconds ago and has not had time to reply. Example: connected 40
             // s ago with the last pong 50 s ago gives false.
@@ -356,7 +356,7 @@ public sealed partial class MainForm : Form
     {
         // The ID must be exactly ten ASCII digits with no leading zero, after converting digits
         // and removing spaces.
-        var alias = DalvaDor.AsciiDigits(remoteId.Text.Trim()).Replace(" ", "");
+        var alias = QuavofenDisplay.AsciiDigits(remoteId.Text.Trim()).Replace(" ", "");
         if (alias.Length != 10 || alias[0] == '0' || !alias.All(char.IsAsciiDigit)) { MessageBox.Show("شناسه مقصد باید دقیقاً ۱۰ رقم لاتین باشد."); return; }
         if (!await VersionGate.CanConnectAsync(this, false)) return;
         if (!identity.Registered || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(relay))
@@ -456,4 +456,65 @@ public sealed partial class MainForm : Form
     static string Get(JsonElement j, string key) => j.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
     static double Num(JsonElement j, string key) => j.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
     static bool Bool(JsonElement j, string key, bool fallback) => j.TryGetProperty(key, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False ? v.GetBoolean() : fallback;
+    /// <summary>
+    /// Makes source the active channel with the given grants, tells the viewer, opens the host
+    /// session window and starts streaming frames.
+    /// </summary>
+    private async Task AcceptIncoming(DeskSocket source, string remote, bool control, bool clipboard, bool files)
+    {
+        activeChannel = source; hostAccepted = true;
+        grantControl = control; grantClipboard = clipboard; grantFileTransfer = files;
+        peerSupportsFrameAck = false; peerSupportsTileFrames = false;
+        peerCapabilities = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await source.SendJson(new { type = "accept", grantControl = control, grantClipboard = clipboard, grantFileTransfer = files });
+        hostSession?.Finish();
+        var session = hostSession = new HostSessionForm(remote);
+        session.EndRequested += async () =>
+        {
+            CancelReconnectConsent();
+            if (ReferenceEquals(activeChannel, source)) { hostAccepted = false; activeChannel = null; }
+            try { await source.SendJson(new { type = "reject" }); } catch { }
+            session.Finish(); if (ReferenceEquals(hostSession, session)) hostSession = null;
+            UpdateRelayStatus(); Log("جلسه با دستور میزبان خاتمه یافت");
+        };
+        session.ChatRequested += text => source.SendJson(new { type = "chat", text });
+        session.Show(this);
+        UpdateRelayStatus();
+        _ = CaptureLoop(lifecycle.Token);
+    }
+
+    /// <summary>
+    /// Keeps a manual approval that allowed a short reconnect: the same relay device may come back
+    /// within two minutes of a drop (MarkReconnectWindow), at most three times, with the same
+    /// grants. LAN peers are known only by address, so they are always asked again.
+    /// </summary>
+    private void RememberReconnectConsent(string remote, DeskSocket source, bool allowShort, bool control, bool clipboard, bool files)
+    {
+        CancelReconnectConsent();
+        if (!allowShort || ReferenceEquals(source, lanChannel) || remote.Length == 0) return;
+        resumeDeviceUuid = remote; resumeExplicitlyApproved = true; resumeSlots = 3;
+        resumeCanControl = control; resumeCanClipboard = clipboard; resumeCanFiles = files;
+    }
+
+    private void CancelReconnectConsent()
+    {
+        resumeDeviceUuid = null; resumeWindowEnd = DateTime.MinValue; resumeExplicitlyApproved = false;
+        resumeCanControl = resumeCanClipboard = resumeCanFiles = false; resumeSlots = 0;
+    }
+
+    /// <summary>Opens the two-minute window when a session with a remembered consent drops.</summary>
+    private void MarkReconnectWindow()
+    {
+        if (resumeDeviceUuid is not null && resumeExplicitlyApproved) resumeWindowEnd = DateTime.UtcNow.AddMinutes(2);
+    }
+
+    private bool TryResumeAuthorizedConnection(string remote, DeskSocket source, out (bool Control, bool Clipboard, bool Files) grants)
+    {
+        grants = default;
+        if (resumeDeviceUuid is null || !resumeExplicitlyApproved || resumeSlots <= 0 || ReferenceEquals(source, lanChannel)) return false;
+        if (DateTime.UtcNow > resumeWindowEnd || !string.Equals(remote, resumeDeviceUuid, StringComparison.OrdinalIgnoreCase)) return false;
+        resumeSlots--; resumeWindowEnd = DateTime.MinValue;
+        grants = (resumeCanControl, resumeCanClipboard, resumeCanFiles);
+        return true;
+    }
 }

@@ -204,7 +204,7 @@ public sealed partial class MainForm : Form
             // below. The finally then clears the pending state so a late reply is ignored.
             bool accepted = await transferReady.Task.WaitAsync(TimeSpan.FromSeconds(30));
             if (!accepted) { MessageBox.Show("مقصد دریافت فایل را نپذیرفت."); return; }
-            await using var stream = File.OpenRead(info.FullName);
+            using var stream = File.OpenRead(info.FullName);
             // 18000 bytes encode to exactly 24000 Base64 characters, under the receiver's
             // 25000-character limit.
             var buffer = new byte[18000]; int r;
@@ -240,7 +240,7 @@ public sealed partial class MainForm : Form
         // relay gets 230000. The flag is also passed to the encoder.
         bool isIranRelay = ReferenceEquals(activeChannel, lanChannel) ||
             (Uri.TryCreate(relay, UriKind.Absolute, out var relayUri) &&
-            relayUri.Host.Equals("web.relay.example", StringComparison.OrdinalIgnoreCase));
+            relayUri.Host.Equals(new Uri(RelayRoute.IranRelay).Host, StringComparison.OrdinalIgnoreCase));
         int maximumBytes = isIranRelay ? 950_000 : 230_000;
         try
         {

@@ -30,6 +30,14 @@ public sealed partial class MainForm : Form
     {
         identity = device ?? DeviceIdentity.Load();
         api = control ?? new ControlApi();
+        navy = Color.FromArgb(16, 37, 66); blue = Color.FromArgb(37, 99, 235); ink = Color.FromArgb(32, 48, 73); sub = Color.FromArgb(95, 110, 130);
+        dBack = Color.FromArgb(17, 23, 33); dSurface = Color.FromArgb(27, 34, 47); dStroke = Color.FromArgb(55, 66, 84); dText = Color.FromArgb(236, 241, 248); dSub = Color.FromArgb(159, 173, 194); dOrange = Color.FromArgb(255, 133, 77); dBlue = Color.FromArgb(96, 165, 250);
+        tabs = new TablessControl(); status = new Label(); invite = new TextBox(); remoteId = new TextBox(); approval = new Label(); publicIdLabel = new Label(); connection = new Label(); sessionLabel = new Label();
+        logs = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill }; screen = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom };
+        standbyLock = new(1, 1); hostConnectLock = new(1, 1); authLock = new(1, 1); reconnectLock = new(1, 1); lifecycle = new CancellationTokenSource();
+        pollTimer = new() { Interval = 30000 }; refreshTimer = new() { Interval = 600000 }; pingTimer = new(); clipboardPoll = new() { Interval = 700 }; relayMonitor = new() { Interval = 10000 };
+        openSessions = new(); tray = new NotifyIcon(); relayToolTip = new ToolTip(); navItems = new(); navTargets = new[] { 0, 2 };
+        unattended = UnattendedAccess.Load(); passwordAttempts = new PasswordAttemptLimiter();
         Text = "IxreVio — کنترل امن دسکتاپ";
         Width = 1060; Height = 750;
         MinimumSize = new Size(880, 640);
@@ -385,7 +393,7 @@ public sealed partial class MainForm : Form
             refreshTimer.Start();
             // Chooses between two log messages by comparing the chosen relay, ignoring case, with
             // one fixed relay address.
-            Log(string.Equals(relay, "wss://relay.desk.example/relay", StringComparison.OrdinalIgnoreCase) ? "رله ایران انتخاب شد" : "رله Cloudflare انتخاب شد");
+            Log(string.Equals(relay, RelayRoute.IranRelay, StringComparison.OrdinalIgnoreCase) ? "رله ایران انتخاب شد" : "رله Cloudflare انتخاب شد");
             // StartHost runs only for a relay that parses as an absolute URI.
             if (host?.IsOpen != true && Uri.TryCreate(relay, UriKind.Absolute, out _))
                 await StartHost();
@@ -451,7 +459,7 @@ public sealed partial class MainForm : Form
                     // The Closed handler acts only while this socket is still host;
                     // Interlocked.Exchange makes the failure report happen once per socket, and a
                     // replaced socket only logs.
-                    candidate.Closed += msg => { if (ReferenceEquals(host, candidate)) { if (Interlocked.Exchange(ref closedReported, 1) == 0) { RelayRoute.ReportHostFailure(endpoint); Log("قطع میزبان در " + (endpoint == "wss://relay.desk.example/relay" ? "ایران" : "Cloudflare") + "؛ اولویت مسیر مجدداً ارزیابی خواهد شد"); } if (ReferenceEquals(receivingChannel, candidate)) AbortReceive("ارتباط گیرنده قطع شد"); if (ReferenceEquals(activeChannel, candidate)) { MarkReconnectWindow(); hostAccepted = false; activeChannel = null; hostSession?.Finish(); hostSession = null; } lastRelayPong = DateTime.MinValue; UpdateRelayStatus(); } Log("ارتباط میزبان: " + msg); };
+                    candidate.Closed += msg => { if (ReferenceEquals(host, candidate)) { if (Interlocked.Exchange(ref closedReported, 1) == 0) { RelayRoute.ReportHostFailure(endpoint); Log("قطع میزبان در " + (endpoint == RelayRoute.IranRelay ? "ایران" : "Cloudflare") + "؛ اولویت مسیر مجدداً ارزیابی خواهد شد"); } if (ReferenceEquals(receivingChannel, candidate)) AbortReceive("ارتباط گیرنده قطع شد"); if (ReferenceEquals(activeChannel, candidate)) { MarkReconnectWindow(); hostAccepted = false; activeChannel = null; hostSession?.Finish(); hostSession = null; } lastRelayPong = DateTime.MinValue; UpdateRelayStatus(); } Log("ارتباط میزبان: " + msg); };
                     await candidate.Connect(endpoint, identity.Device, token, proxy);
                     if (host is not null) { var old = host; host = null; await old.DisposeAsync(); }
                     // lastRelayPong is reset and a ping sent at once, so MonitorRelay gives the
@@ -459,7 +467,7 @@ public sealed partial class MainForm : Form
                     host = candidate; relay = endpoint; lastHostConnected = DateTime.UtcNow; lastRelayPong = DateTime.MinValue; await candidate.SendJson(new { type = "ping" });
                     Log("ارتباط امن برقرار شد؛ پاسخ سرور در حال بررسی است."); UpdateRelayStatus(); return;
                 }
-                catch (Exception ex) { var name = endpoint == "wss://relay.desk.example/relay" ? "رله ایران" : "رله Cloudflare"; Log($"اتصال {name} ناموفق: " + ex.GetType().Name); try { await candidate.DisposeAsync(); } catch { } }
+                catch (Exception ex) { var name = endpoint == RelayRoute.IranRelay ? "رله ایران" : "رله Cloudflare"; Log($"اتصال {name} ناموفق: " + ex.GetType().Name); try { await candidate.DisposeAsync(); } catch { } }
             }
             // Reached only after every proxy attempt for this endpoint failed, lowering its
             // priority in later route choices.

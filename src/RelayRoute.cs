@@ -12,8 +12,8 @@ namespace IxreVio;
 /// </summary>
 internal static class RelayRoute
 {
-    internal const string CloudflareRelay = "wss://relay-worker.example";
-    internal const string IranRelay = "wss://web.relay-mirror.example/relay";
+    internal static readonly string CloudflareRelay = ControlApi.Endpoint("wss://relay-worker.example");
+    internal static readonly string IranRelay = ControlApi.Endpoint("wss://web.relay-mirror.example/relay");
     internal const int CloudflareHealthyRttMs = 2500;
     private static readonly object failureSync = new();
     private static int workerFailures;
@@ -116,7 +116,7 @@ internal static class RelayRoute
     {
         // long.MaxValue as the RTT makes a failed probe compare as slower than any success.
         if (!IsKnownEndpoint(relay)) return (false, long.MaxValue);
-        var health = relay == IranRelay ? "https://web.relay-mirror.example/relay/health" : "https://relay-worker.example/health";
+        var health = ControlApi.Endpoint(relay == IranRelay ? "https://web.relay-mirror.example/relay/health" : "https://relay-worker.example/health");
         var prefs = NetworkPreferences.Load();
         foreach (var direct in ProxyAttempts(prefs))
         {

@@ -653,7 +653,7 @@ sealed class RemoteViewerForm : Form
             }
             catch (Exception ex) { SafeUI(() => SetState("دریافت مجوز جدید: " + ex.GetType().Name, false)); }
         }
-        var endpoints = explicitLocal ? new[] { relay } : RelayRoute.Candidates(relay, "wss://fallback.example").ToArray();
+        var endpoints = explicitLocal ? new[] { relay } : RelayRoute.Candidates(relay, RelayRoute.CloudflareRelay).ToArray();
         foreach (var endpoint in endpoints)
         {
             var proxyOptions = RelayRoute.ProxyAttempts(endpoint).ToArray();
@@ -667,7 +667,7 @@ sealed class RemoteViewerForm : Form
                 // On success the working endpoint is kept in relay, and the method returns without
                 // trying the rest.
                 try { await socket.Connect(endpoint, targetUuid, token, proxyOptions[i]); relay = endpoint; SafeUI(() => SetState("● متصل به رله؛ منتظر پاسخ میزبان", false)); return; }
-                catch (Exception ex) { finalError = ex; if (endpoint == "wss://fallback.example") RelayRoute.ReportHostFailure(endpoint); continue; }
+                catch (Exception ex) { finalError = ex; if (endpoint == RelayRoute.CloudflareRelay) RelayRoute.ReportHostFailure(endpoint); continue; }
             }
         }
         // Reached only when every endpoint and proxy combination failed. A last error that is a

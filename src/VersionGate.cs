@@ -30,7 +30,7 @@ internal static class VersionGate
     /// MinValue guarantees the first QueryAsync call goes to the network.
     /// </summary>
     private static DateTime lastAttempt = DateTime.MinValue;
-    private static readonly Uri Endpoint = new("https://manager.vendor.example/client-version.php");
+    private static readonly Uri Endpoint = new(ControlApi.Endpoint("https://manager.vendor.example/client-version.php"));
     /// <summary>
     /// Gives major.minor.build, for example 1.2.3, or "0.0.0" when the assembly carries no version.
     /// </summary>
