@@ -5,6 +5,7 @@
  */
 namespace IxreVio;
 
+using System.IO;
 using System.Net.Security;
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
@@ -74,6 +75,19 @@ internal static class NetFrameworkCompat
             do sample = BitConverter.ToUInt32(RandomNumberGenerator.GetBytes(4), 0); while (sample >= limit);
             return (int)(from + sample % range);
         }
+    }
+
+    /// <summary>
+    /// Mono keeps named mutexes inside one process, so a second launch is also told apart by a
+    /// byte-range lock on a file in this user's IxreVio folder; null when another process holds it.
+    /// </summary>
+    internal static FileStream? SingleInstanceLock()
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "IxreVio");
+        Directory.CreateDirectory(folder);
+        var stream = new FileStream(Path.Combine(folder, "instance.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        try { stream.Lock(0, 1); return stream; }
+        catch (IOException) { stream.Dispose(); return null; }
     }
 
     extension(File)

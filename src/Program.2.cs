@@ -10,7 +10,8 @@ internal static class Program
     private static void Main(string[] args)
     {
         using var mutex = new Mutex(true, @"Local\IxreVio.SingleInstance", out var created);
-        if (!created)
+        using var instance = NetFrameworkCompat.SingleInstanceLock();
+        if (!created || instance is null)
         {
             MessageBox.Show("IxreVio از قبل در حال اجراست.", "IxreVio", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
