@@ -9,6 +9,7 @@
  */
 using System.Buffers.Binary;
 using System.Net;
+using System.Net.Security;
 using System.Net.WebSockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
@@ -20,7 +21,7 @@ namespace IxreVio;
 /// <summary>WebSocket session that can either dial Relay or wrap an accepted LAN socket.</summary>
 public sealed class DeskSocket : IAsyncDisposable
 {
-    private readonly WebSocket ws;
+    private WebSocket ws;
     private readonly ClientWebSocket? client;
     private Task? reader;
     private readonly SemaphoreSlim sendLock=new(1,1);
@@ -66,12 +67,21 @@ public sealed class DeskSocket : IAsyncDisposable
             if(string.IsNullOrEmpty(trusted))throw new AuthenticationException("گواهی اتصال LAN هنوز تأیید نشده است.");
             // This callback replaces normal chain validation: a certificate passes only when its
             // fingerprint matches the pin, ignoring case.
-            client.Options.RemoteCertificateValidationCallback=(_,certificate,_,_)=>
+            RemoteCertificateValidationCallback pin=(_,certificate,_,_)=>
             {
                 if(certificate==null)return false;
                 using var peer=new X509Certificate2(certificate);
                 return string.Equals(LanTls.Fingerprint(peer),trusted,StringComparison.OrdinalIgnoreCase);
             };
+            client.Options.RemoteCertificateValidationCallback=pin;
+            // Mono's ClientWebSocket ignores that callback, so there the LAN handshake is made by
+            // LanTls over a stream that checks the pin.
+            if(Type.GetType("Mono.Runtime")!=null)
+            {
+                ws=await LanTls.Connect(url,pin,cts.Token);
+                reader=Task.Run(ReadLoop);
+                return;
+            }
             // LAN sockets are always direct.
             client.Options.Proxy=new WebProxy();
         }

@@ -67,7 +67,7 @@ internal sealed class LanHostServer : IAsyncDisposable
         catch { client.Close(); }
     }
 
-    private static async Task<string> ReadLine(Stream stream)
+    internal static async Task<string> ReadLine(Stream stream)
     {
         var text = new StringBuilder();
         var one = new byte[1];
@@ -76,7 +76,7 @@ internal sealed class LanHostServer : IAsyncDisposable
         return text.ToString();
     }
 
-    private static Task Write(Stream stream, string text)
+    internal static Task Write(Stream stream, string text)
     {
         var data = Encoding.ASCII.GetBytes(text);
         return stream.WriteAsync(data, 0, data.Length);

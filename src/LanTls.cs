@@ -28,13 +28,25 @@ internal static class LanTls
         {
             if (!File.Exists(CertificateFile))
             {
-                using var rsa = RSA.Create(2048);
-                var request = new CertificateRequest("CN=IxreVio LAN " + Environment.MachineName, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
+                // Built with BouncyCastle, since Mono has no CertificateRequest.
+                var random = new Org.BouncyCastle.Security.SecureRandom();
+                var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+                keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(random, 2048));
+                var pair = keys.GenerateKeyPair();
+                var name = new Org.BouncyCastle.Asn1.X509.X509Name("CN=IxreVio LAN");
+                var builder = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+                builder.SetSerialNumber(new Org.BouncyCastle.Math.BigInteger(120, random));
+                builder.SetIssuerDN(name); builder.SetSubjectDN(name);
+                builder.SetNotBefore(DateTime.UtcNow.AddDays(-1)); builder.SetNotAfter(DateTime.UtcNow.AddYears(10));
+                builder.SetPublicKey(pair.Public);
+                var created = builder.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
+                var store = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+                store.SetKeyEntry("lan", new Org.BouncyCastle.Pkcs.AsymmetricKeyEntry(pair.Private), new[] { new Org.BouncyCastle.Pkcs.X509CertificateEntry(created) });
                 Directory.CreateDirectory(Folder);
-                File.WriteAllBytes(CertificateFile, created.Export(X509ContentType.Pfx));
+                using var file = File.Create(CertificateFile);
+                store.Save(file, Array.Empty<char>(), random);
             }
-            return new X509Certificate2(CertificateFile, (string?)null, X509KeyStorageFlags.Exportable);
+            return new X509Certificate2(CertificateFile, "", X509KeyStorageFlags.Exportable);
         }
     }
 
@@ -75,14 +87,38 @@ internal static class LanTls
             using (timeout.Token.Register(tcp.Close))
             {
                 await tcp.ConnectAsync(ip, port);
-                X509Certificate? seen = null;
-                using var ssl = new SslStream(tcp.GetStream(), false, (_, certificate, _, _) => { seen = certificate; return true; });
+                string? seen = null;
+                // The fingerprint is taken inside the callback: the certificate is not kept after it.
+                using var ssl = new SslStream(tcp.GetStream(), false, (_, certificate, _, _) =>
+                {
+                    if (certificate is not null) { using var peer = new X509Certificate2(certificate); seen = Fingerprint(peer); }
+                    return true;
+                });
                 await ssl.AuthenticateAsClientAsync(ip);
-                if (seen is null) return new ProbeResult(false, null);
-                using var peer = new X509Certificate2(seen);
-                return new ProbeResult(true, Fingerprint(peer));
+                return new ProbeResult(seen is not null, seen);
             }
         }
         catch { return new ProbeResult(false, null); }
+    }
+
+    /// <summary>
+    /// Opens a client WebSocket to a LAN peer over TLS checked by pin, for runtimes whose
+    /// ClientWebSocket ignores its certificate callback; a refused pin or handshake throws.
+    /// </summary>
+    internal static async Task<System.Net.WebSockets.WebSocket> Connect(Uri url, RemoteCertificateValidationCallback pin, CancellationToken token)
+    {
+        var tcp = new TcpClient();
+        using (token.Register(tcp.Close))
+        {
+            await tcp.ConnectAsync(url.Host, url.Port);
+            var ssl = new SslStream(tcp.GetStream(), false, pin);
+            await ssl.AuthenticateAsClientAsync(url.Host);
+            var key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
+            await LanHostServer.Write(ssl, "GET " + url.PathAndQuery + " HTTP/1.1\r\nHost: " + url.Authority + "\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: " + key + "\r\nSec-WebSocket-Version: 13\r\n\r\n");
+            var status = await LanHostServer.ReadLine(ssl);
+            while ((await LanHostServer.ReadLine(ssl)).Length > 0) { }
+            if (!status.StartsWith("HTTP/1.1 101", StringComparison.Ordinal)) { tcp.Close(); throw new System.Net.WebSockets.WebSocketException("LAN handshake refused: " + status); }
+            return System.Net.WebSockets.WebSocketProtocol.CreateFromStream(ssl, false, null, TimeSpan.FromSeconds(10));
+        }
     }
 }
