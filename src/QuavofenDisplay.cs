@@ -33,13 +33,14 @@ internal static class QuavofenDisplay
     }
 
     /// <summary>
-    /// Groups a ten-digit ID in threes from the left, as the ID field's placeholder shows:
-    /// 1234567890 gives "123 456 789 0". Anything else is returned trimmed and unchanged.
+    /// Groups a ten-digit ID in threes from the left, as the ID field's placeholder shows, in
+    /// Persian digits for display: 1234567890 gives "۱۲۳ ۴۵۶ ۷۸۹ ۰". Anything else is returned
+    /// trimmed and unchanged.
     /// </summary>
     internal static string GroupId(string id)
     {
         var digits = AsciiDigits(id ?? "").Trim();
         if (digits.Length != 10 || !digits.All(char.IsAsciiDigit)) return digits;
-        return digits.Substring(0, 3) + " " + digits.Substring(3, 3) + " " + digits.Substring(6, 3) + " " + digits.Substring(9);
+        return FaDigits(digits.Substring(0, 3) + " " + digits.Substring(3, 3) + " " + digits.Substring(6, 3) + " " + digits.Substring(9));
     }
 }

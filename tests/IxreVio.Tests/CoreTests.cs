@@ -59,7 +59,8 @@ public class CoreTests
     {
         Assert.Equal("1234567890", QuavofenDisplay.AsciiDigits("۱۲۳۴۵۶٧٨٩٠"));
         Assert.Equal("۱۲۳", QuavofenDisplay.FaDigits("123"));
-        Assert.Equal("123 456 789 0", QuavofenDisplay.GroupId("۱۲۳۴۵۶۷۸۹۰"));
+        Assert.Equal("1234567890", QuavofenDisplay.AsciiDigits(QuavofenDisplay.GroupId("1234567890").Replace(" ", "")));
+        Assert.Equal("۱۲۳ ۴۵۶ ۷۸۹ ۰", QuavofenDisplay.GroupId("1234567890"));
     }
 
     [Fact]
