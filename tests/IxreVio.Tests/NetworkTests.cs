@@ -32,16 +32,16 @@ public class NetworkTests
         var uuid = Guid.NewGuid().ToString();
         Assert.False((await PresenceProbe.Check(Relay, uuid, "t")).Online);
         var host = new DeskSocket(); var viewer = new DeskSocket();
-        var seen = new BlockingCollection<string>();
+        var seen = new BlockingCollection<string>(); var frames = new BlockingCollection<string>();
         host.Packet += p => seen.Add(p.GetProperty("type").GetString()!);
-        viewer.Frame += f => seen.Add("frame" + f.Length);
+        viewer.Frame += f => frames.Add("frame");
         await host.Connect(Relay, uuid, uuid + ".1.host");
         Assert.True((await PresenceProbe.Check(Relay, uuid, "t")).Online);
         await viewer.Connect(Relay, uuid, "viewer-token");
         await viewer.SendJson(new { type = "request", device = "viewer" });
         Assert.Equal("request", await Next(seen));
         await host.SendFrame(new byte[] { 1, 2, 3 });
-        Assert.StartsWith("frame", await Next(seen));
+        Assert.Equal("frame", await Next(frames));
         await viewer.DisposeAsync(); await host.DisposeAsync();
     }
 
