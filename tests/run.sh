@@ -13,6 +13,6 @@ dotnet stubs/ControlPanel/bin/Release/net10.0/ControlPanel.dll --urls https://lo
 panel=$!
 dotnet stubs/Relay/bin/Release/net10.0/Relay.dll --urls https://localhost:7444 --cert stubs/cert/localhost.pfx >"$XDG_DATA_HOME/relay.log" 2>&1 &
 relay=$!
-trap 'kill $panel $relay 2>/dev/null' EXIT
+trap 'kill $panel $relay 2>/dev/null' EXIT INT TERM PIPE
 sleep 3
 xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/IxreVio.Tests/bin/Debug/net48/IxreVio.Tests.dll -noshadow
