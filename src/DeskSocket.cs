@@ -59,6 +59,7 @@ public sealed class DeskSocket : IAsyncDisposable
         // A trailing slash is trimmed first so the path never doubles it. LAN peers use a fixed
         // path, while relay sessions append the target to route to a specific desk.
         var url=new Uri(relay.TrimEnd('/')+(isLan?"/ws":"/ws/"+target));
+        RemoteCertificateValidationCallback? lanDial=null;
         if(isLan&&LanSettings.TryParseDestination(url.Host,out _,out _))
         {
             // The pinned fingerprint is looked up by host and port, so the same IP on another port
@@ -74,14 +75,9 @@ public sealed class DeskSocket : IAsyncDisposable
                 return string.Equals(LanTls.Fingerprint(peer),trusted,StringComparison.OrdinalIgnoreCase);
             };
             client.Options.RemoteCertificateValidationCallback=pin;
-            // Mono's ClientWebSocket ignores that callback, so there the LAN handshake is made by
-            // LanTls over a stream that checks the pin.
-            if(Type.GetType("Mono.Runtime")!=null)
-            {
-                ws=await LanTls.Connect(url,pin,cts.Token);
-                reader=Task.Run(ReadLoop);
-                return;
-            }
+            // Mono's ClientWebSocket ignores that callback, so there LanTls makes the LAN handshake
+            // over a stream that checks the pin, under the same time limit.
+            if(Type.GetType("Mono.Runtime")!=null)lanDial=pin;
             // LAN sockets are always direct.
             client.Options.Proxy=new WebProxy();
         }
@@ -91,7 +87,7 @@ public sealed class DeskSocket : IAsyncDisposable
         timeout.CancelAfter(TimeSpan.FromSeconds(15));
         // The filter turns only the timeout into TimeoutException; a cancel caused by disposal
         // propagates unchanged.
-        try{await client.ConnectAsync(url,timeout.Token);}
+        try{if(lanDial!=null)ws=await LanTls.Connect(url,lanDial,timeout.Token);else await client.ConnectAsync(url,timeout.Token);}
         catch(OperationCanceledException ex)when(!cts.IsCancellationRequested)
         {throw new TimeoutException("اتصال WebSocket پس از ۱۵ ثانیه برقرار نشد. تنظیمات پراکسی و مسیر Worker را بررسی کنید.",ex);}
         // Reading begins only after the handshake succeeds.

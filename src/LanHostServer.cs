@@ -17,7 +17,6 @@ namespace IxreVio;
 internal sealed class LanHostServer : IAsyncDisposable
 {
     private readonly Action<DeskSocket, string> accepted;
-    private readonly CancellationTokenSource cts = new();
     private TcpListener? listener;
     private X509Certificate2? certificate;
 
@@ -33,7 +32,8 @@ internal sealed class LanHostServer : IAsyncDisposable
 
     private async Task AcceptLoop()
     {
-        while (!cts.IsCancellationRequested)
+        // Stopping the listener ends the loop: the pending accept throws.
+        while (true)
         {
             TcpClient client;
             try { client = await listener!.AcceptTcpClientAsync(); }
@@ -58,7 +58,8 @@ internal sealed class LanHostServer : IAsyncDisposable
                 client.Close();
                 return;
             }
-            var accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            using var sha1 = SHA1.Create();
+            var accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
             await Write(ssl, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
             var socket = new DeskSocket(WebSocketProtocol.CreateFromStream(ssl, true, null, TimeSpan.FromSeconds(30)));
             accepted(socket, source);
@@ -84,7 +85,6 @@ internal sealed class LanHostServer : IAsyncDisposable
 
     public ValueTask DisposeAsync()
     {
-        cts.Cancel();
         listener?.Stop();
         certificate?.Dispose();
         return default;

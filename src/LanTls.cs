@@ -108,7 +108,8 @@ internal static class LanTls
     internal static async Task<System.Net.WebSockets.WebSocket> Connect(Uri url, RemoteCertificateValidationCallback pin, CancellationToken token)
     {
         var tcp = new TcpClient();
-        using (token.Register(tcp.Close))
+        using var stop = token.Register(tcp.Close);
+        try
         {
             await tcp.ConnectAsync(url.Host, url.Port);
             var ssl = new SslStream(tcp.GetStream(), false, pin);
@@ -117,8 +118,15 @@ internal static class LanTls
             await LanHostServer.Write(ssl, "GET " + url.PathAndQuery + " HTTP/1.1\r\nHost: " + url.Authority + "\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: " + key + "\r\nSec-WebSocket-Version: 13\r\n\r\n");
             var status = await LanHostServer.ReadLine(ssl);
             while ((await LanHostServer.ReadLine(ssl)).Length > 0) { }
-            if (!status.StartsWith("HTTP/1.1 101", StringComparison.Ordinal)) { tcp.Close(); throw new System.Net.WebSockets.WebSocketException("LAN handshake refused: " + status); }
+            if (!status.StartsWith("HTTP/1.1 101", StringComparison.Ordinal)) throw new System.Net.WebSockets.WebSocketException("LAN handshake refused: " + status);
             return System.Net.WebSockets.WebSocketProtocol.CreateFromStream(ssl, false, null, TimeSpan.FromSeconds(10));
+        }
+        catch (Exception ex)
+        {
+            // A cancel closes the socket mid-call; it is reported as a cancel, as ConnectAsync does.
+            tcp.Close();
+            if (token.IsCancellationRequested) throw new OperationCanceledException(ex.Message, ex, token);
+            throw;
         }
     }
 }
