@@ -4,6 +4,8 @@
 set -e
 cd "$(dirname "$0")/.."
 bash stubs/make-cert.sh
+# A fresh Mono user store: cert-sync drops a new localhost certificate when an older one is there.
+export XDG_CONFIG_HOME="$(mktemp -d)"
 cert-sync --user stubs/cert/localhost.crt >/dev/null
 for s in ControlPanel Relay; do dotnet build -c Release -v q stubs/$s/$s.csproj; done
 dotnet build -v q tests/IxreVio.Tests/IxreVio.Tests.csproj
