@@ -30,7 +30,7 @@ public sealed partial class MainForm : Form
     private long receivingSize;
     private long receivingWritten;
     private FileStream? receiver;
-    private readonly ConnectionHistory history = new();
+    private readonly ConnectionHistory history = ConnectionHistory.Load();
     private FlowLayoutPanel? recentCards;
     private TextBox? historySearch;
     private QuavofenInputFrame? historySearchFrame;

@@ -6,7 +6,7 @@
  * lastRelayPong and lastHostConnected decide staleness and the online indicator. reconnectLock,
  * authLock, hostConnectLock and standbyLock keep overlapping timer ticks from opening or closing
  * sockets at the same time. Closing the window only hides it to the tray unless the tray exit item
- * set quitting.
+ * or a revocation set quitting.
  */
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -78,7 +78,7 @@ public sealed partial class MainForm : Form
             await SendInput("key", 0, 0, (int)e.KeyCode, false);
         };
         // A user close is cancelled and the window hidden to the tray; other close reasons, or
-        // quitting set by the tray exit item, let it close.
+        // quitting set by the tray exit item or a revocation, let it close.
         FormClosing += (sender, e) =>
         {
             if (!quitting && e.CloseReason == CloseReason.UserClosing)
@@ -336,10 +336,11 @@ public sealed partial class MainForm : Form
                 await DisconnectViewer();
                 if (host is not null) { await host.DisposeAsync(); host = null; }
                 lastRelayPong = DateTime.MinValue; UpdateRelayStatus();
-                // The flag is never reset here, so ApprovalRevoked fires at most once per form.
+                // The flag is never reset here, so ApprovalRevoked fires at most once per form;
+                // quitting lets the gate's Close really close this form instead of hiding it.
                 if (!accessRevocationReported)
                 {
-                    accessRevocationReported = true;
+                    accessRevocationReported = true; quitting = true;
                     ApprovalRevoked?.Invoke();
                 }
             }

@@ -17,4 +17,6 @@ dotnet stubs/Relay/bin/Release/net10.0/Relay.dll --urls https://localhost:7444 -
 relay=$!
 trap 'kill $panel $relay 2>/dev/null' EXIT INT TERM PIPE
 sleep 3
-xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/IxreVio.Tests/bin/Debug/net48/IxreVio.Tests.dll -noshadow
+# One test at a time: with a fresh store, tests that use Mono's ProtectedData at once were seen
+# to fail to unprotect ("Invalid data") what another had protected.
+xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/IxreVio.Tests/bin/Debug/net48/IxreVio.Tests.dll -noshadow -parallel none

@@ -44,14 +44,19 @@ public class CoreTests
     }
 
     [Fact]
-    public void HistoryRecordsAndSurvivesAReload()
+    public void HistorySurvivesAReloadAndFillsTheRecentCardsOfANewWindow()
     {
         var history = ConnectionHistory.Load();
         history.Record("1234567890", "remote", "1234567890");
         history.Record("127.0.0.1:39455", "lan", "127.0.0.1:39455");
-        var reloaded = ConnectionHistory.Load();
-        Assert.Contains(reloaded.Entries, x => x.Key == "1234567890" && x.Kind == "remote");
-        Assert.Equal("127.0.0.1:39455", reloaded.Entries.First().Key);
+        Assert.Equal("127.0.0.1:39455", ConnectionHistory.Load().Entries.First().Key);
+        using var form = new MainForm(DeviceIdentity.Load(), new ApprovedControlApi());
+        var grid = form.Controls.Find("RecentCardGrid", true).Single();
+        string Texts(System.Windows.Forms.Control c) => c.Text + string.Concat(c.Controls.Cast<System.Windows.Forms.Control>().Select(Texts));
+        Assert.Contains(QuavofenDisplay.FaDigits("1234567890"), Texts(grid));
+        form.Controls.Find("HistoryFilter", true).Single().Text = "39455";
+        Assert.DoesNotContain(QuavofenDisplay.FaDigits("1234567890"), Texts(grid));
+        Assert.Contains(QuavofenDisplay.FaDigits("127.0.0.1:39455"), Texts(grid));
     }
 
     [Fact]

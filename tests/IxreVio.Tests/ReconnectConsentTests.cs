@@ -1,4 +1,5 @@
-// The reconnect consent window of MainForm (private members, reached by reflection).
+// The reconnect consent window and the revocation close of MainForm (private members, reached by
+// reflection).
 using System.Reflection;
 
 namespace IxreVio.Tests;
@@ -20,4 +21,23 @@ public class ReconnectConsentTests
         Assert.Equal((true, false, true), ((bool, bool, bool))args[2]!);
         Assert.False((bool)Call("TryResumeAuthorizedConnection", args)!);
     }
+
+    [Fact]
+    public void ARevokedWorkspaceReallyClosesWhileAUserCloseOnlyHidesIt()
+    {
+        var identity = DeviceIdentity.Load(); identity.Registered = true;
+        using var form = new MainForm(identity, new PendingControlApi());
+        _ = form.Handle;
+        form.Close();
+        Assert.False(form.IsDisposed);
+        form.ApprovalRevoked += form.Close;
+        typeof(MainForm).GetMethod("CheckStatus", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
+        Assert.True(form.IsDisposed);
+    }
+}
+
+/// <summary>A panel that has withdrawn this device's approval.</summary>
+public class PendingControlApi : ControlApi
+{
+    public override Task<string> Status(DeviceIdentity identity) => Task.FromResult("pending");
 }
