@@ -49,7 +49,9 @@ public class CoreTests
         var history = ConnectionHistory.Load();
         history.Record("1234567890", "remote", "1234567890");
         history.Record("127.0.0.1:39455", "lan", "127.0.0.1:39455");
-        Assert.Equal("127.0.0.1:39455", ConnectionHistory.Load().Entries.First().Key);
+        var reloaded = ConnectionHistory.Load();
+        Assert.Contains(reloaded.Entries, x => x.Key == "1234567890" && x.Kind == "remote");
+        Assert.Equal("127.0.0.1:39455", reloaded.Entries.First().Key);
         using var form = new MainForm(DeviceIdentity.Load(), new ApprovedControlApi());
         var grid = form.Controls.Find("RecentCardGrid", true).Single();
         string Texts(System.Windows.Forms.Control c) => c.Text + string.Concat(c.Controls.Cast<System.Windows.Forms.Control>().Select(Texts));
