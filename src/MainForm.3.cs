@@ -650,12 +650,14 @@ public sealed partial class MainForm : Form
             Text = "پورت 39455 • با تأیید میزبان", Left = 264, Top = 110, Width = 310, Height = 33,
             ForeColor = dSub
         };
-        var save = CTA("اعمال تنظیمات LAN", (_, _) =>
+        var save = CTA("اعمال تنظیمات LAN", async (_, _) =>
         {
+            // A listener on the old port is stopped first, so StartLanListener opens the new one.
+            if (LanSettings.Load().Port != (int)port.Value) await StopLanListener();
             LanSettings.Save(enable.Checked, (int)port.Value);
             // StartLanListener checks its own conditions, so enabling may not start listening if,
             // for example, ApprovalCache is not fresh.
-            if (enable.Checked) StartLanListener(); else _ = StopLanListener();
+            if (enable.Checked) StartLanListener(); else await StopLanListener();
             Log("تنظیمات شبکه داخلی به‌روزرسانی شد");
         });
         save.SetBounds(23, 166, 209, 42);

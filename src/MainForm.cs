@@ -379,7 +379,7 @@ public sealed partial class MainForm : Form
             // Entries are addressed by key and kind together, so removing one leaves any entry
             // with the same key but another kind.
             menu.Items.Add("حذف از فهرست", null, (_, _) => { history.Forget(entry.Key, entry.Kind); RefreshRecentCards(); });
-            card.ContextMenuStrip = menu;
+            card.ContextMenuStrip = menu; card.Disposed += (_, _) => menu.Dispose();
             card.Controls.Add(photo); card.Controls.Add(code); card.Controls.Add(meta);
             card.Controls.Add(connectButton); card.Controls.Add(star);
             panel.Controls.Add(card);

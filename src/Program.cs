@@ -58,7 +58,7 @@ public sealed partial class MainForm : Form
         pingTimer.Interval = 15000;
         // Pings the primary and the standby socket independently; send errors are swallowed so an
         // async timer handler never throws.
-        pingTimer.Tick += async (_,_) => { try { if (host?.IsOpen == true) await host.SendJson(new { type = "ping" }); if (standbyHost?.IsOpen == true) await standbyHost.SendJson(new { type = "ping" }); } catch { } };
+        pingTimer.Tick += async (_,_) => { try { if (host?.IsOpen == true) await host.SendJson(new { type = "ping" }); } catch { } try { if (standbyHost?.IsOpen == true) await standbyHost.SendJson(new { type = "ping" }); } catch { } };
         relayMonitor.Tick += async (_,_) => await MonitorRelay();
         clipboardPoll.Tick += async (_,_) => await SyncHostClipboard();
         SetupTray();
@@ -99,12 +99,13 @@ public sealed partial class MainForm : Form
             lifecycle.Cancel(); pollTimer.Stop(); refreshTimer.Stop(); pingTimer.Stop(); relayMonitor.Stop();
             clipboardPoll.Stop();
             foreach (var open in openSessions.ToArray()) open.Disconnect();
+            // The tray icon goes before the awaits, which may never resume once the loop ends.
+            tray.Visible = false;
+            tray.Dispose();
             if (lanServer is not null) await StopLanListener();
             if (host is not null) await host.DisposeAsync();
             if (standbyHost is not null) await standbyHost.DisposeAsync();
             if (viewer is not null) await viewer.DisposeAsync();
-            tray.Visible = false;
-            tray.Dispose();
             lifecycle.Dispose();
         };
     }
@@ -198,6 +199,7 @@ public sealed partial class MainForm : Form
         Log(host?.IsOpen == true ? "اتصال مجدد WebSocket برقرار شد؛ منتظر pong" : "اتصال مجدد ناموفق؛ تلاش خودکار ادامه دارد");
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { Log("Reconnect: " + ex.GetType().Name); }
+        catch (OperationCanceledException) { }
         finally { reconnectLock.Release(); }
     }
 
@@ -374,7 +376,8 @@ public sealed partial class MainForm : Form
                     var text = Clipboard.GetText();
                     // Only non-empty text up to 32 × 1024 characters is sent.
                     if (text.Length <= 0 || text.Length > 32 * 1024) return;
-                    await channel.SendJson(new { type = "clipboard", text });
+                    try { await channel.SendJson(new { type = "clipboard", text }); }
+                    catch (Exception ex) { Log("Clipboard sync: " + ex.Message); }
                 });
         }
         catch (Exception ex) { Log("Clipboard sync: " + ex.Message); }

@@ -24,14 +24,15 @@ internal sealed class QuavofenScrollContainer : UserControl
         _scroll.MouseWheel += ScrollWheel;
     }
     /// <summary>
-    /// Moves 64 pixels per event; the scrollbar clamps the result.
+    /// Moves 64 pixels per event; the scrollbar clamps the result. The event is marked handled so
+    /// hooked ancestors do not scroll again for the same notch.
     /// </summary>
-    private void ScrollWheel(object? sender, MouseEventArgs e) { _scroll.Value -= Math.Sign(e.Delta) * 64; }
+    private void ScrollWheel(object? sender, MouseEventArgs e) { _scroll.Value -= Math.Sign(e.Delta) * 64; if (e is HandledMouseEventArgs h) h.Handled = true; }
     internal void SetContent(Control content)
     {
-        // Earlier content is removed from the panel. Docking is turned off so the new content's
-        // Top can move freely.
-        _viewport.Controls.Clear(); _content = content; content.Dock = DockStyle.None; content.Left = 0; content.Top = 0;
+        // Earlier content is removed from the panel and disposed. Docking is turned off so the new
+        // content's Top can move freely.
+        _viewport.Controls.Clear(); _content?.Dispose(); _content = content; content.Dock = DockStyle.None; content.Left = 0; content.Top = 0;
         _viewport.Controls.Add(content); content.SizeChanged += (_, _) => Relayout(); AttachWheel(content); Relayout();
     }
     private void AttachWheel(Control root)

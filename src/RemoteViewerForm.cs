@@ -420,8 +420,8 @@ sealed class RemoteViewerForm : Form
             }
             // Keys go as raw Keys codes with down=true; the matching up event is sent from KeyUp.
             if (e.KeyCode is Keys.Tab or Keys.Escape || !canControl) return;
-            await Input("key", 0, 0, (int)e.KeyCode, true);
             e.SuppressKeyPress = true;
+            await Input("key", 0, 0, (int)e.KeyCode, true);
         };
         KeyUp += async (_, e) =>
         {
@@ -768,8 +768,8 @@ sealed class RemoteViewerForm : Form
             {
                 if (IsDisposed) { clone.Dispose(); return; }
                 // The old image is disposed only after the new one is assigned, so the box never
-                // paints a disposed bitmap.
-                var old = display.Image; display.Image = clone; old?.Dispose();
+                // paints a disposed bitmap; it may be the tile canvas, so the next tile builds anew.
+                var old = display.Image; display.Image = clone; old?.Dispose(); tileCanvas = null;
                 if (pixelExact) display.Size = clone.Size;
                 lastFrameWidth = clone.Width;
                 lastFrameHeight = clone.Height;

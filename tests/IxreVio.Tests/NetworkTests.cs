@@ -1,8 +1,12 @@
-// Control panel, relay and LAN paths against the stand-ins that tests/run.sh starts on localhost
-// (IXREVIO_ENDPOINTS points the fixed hosts there) and a LAN listener on 127.0.0.1.
+// Control panel, relay, LAN and viewer paths against the stand-ins that tests/run.sh starts on
+// localhost (IXREVIO_ENDPOINTS points the fixed hosts there) and a LAN listener on 127.0.0.1.
 using System.Collections.Concurrent;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
+using System.Windows.Forms;
 
 namespace IxreVio.Tests;
 
@@ -79,6 +83,75 @@ public class NetworkTests
         await viewer.SendJson(new { type = "hello" });
         Assert.Equal("127.0.0.1 hello", await Next(seen));
         await viewer.DisposeAsync();
+    }
+
+    [Fact]
+    public void AppliedLanPortMovesTheRunningListener()
+    {
+        var listeners = new[] { new TcpListener(System.Net.IPAddress.Loopback, 0), new TcpListener(System.Net.IPAddress.Loopback, 0) };
+        foreach (var l in listeners) l.Start();
+        var ports = listeners.Select(l => ((System.Net.IPEndPoint)l.LocalEndpoint).Port).ToArray();
+        foreach (var l in listeners) l.Stop();
+        bool Listening(int port) { try { using var client = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } }
+        LanSettings.Save(true, ports[0]);
+        var identity = DeviceIdentity.Load(); identity.Registered = true;
+        using var form = new MainForm(identity, new ApprovedControlApi());
+        _ = form.Handle;
+        object? Call(string name) => typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
+        Call("CheckStatus"); Call("StartLanListener");
+        Assert.True(Listening(ports[0]));
+        ((NumericUpDown)form.Controls.Find("LanPortNumeric", true).Single()).Value = ports[1];
+        var apply = Descendants(form).OfType<Button>().Single(b => b.Text == "اعمال تنظیمات LAN");
+        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(apply, new object[] { EventArgs.Empty });
+        Assert.True(Listening(ports[1]));
+        Assert.False(Listening(ports[0]));
+        Call("StopLanListener");
+    }
+
+    private static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
+
+    private static void Pump(Func<bool> done)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(10); !done() && DateTime.UtcNow < end; Thread.Sleep(20)) Application.DoEvents();
+    }
+
+    private static byte[] Picture(Color color)
+    {
+        using var bitmap = new Bitmap(64, 64);
+        using (var graphics = Graphics.FromImage(bitmap)) graphics.Clear(color);
+        using var stream = new MemoryStream(); bitmap.Save(stream, ImageFormat.Bmp); return stream.ToArray();
+    }
+
+    [Fact]
+    public void ViewerDrawsTilesAfterAWholeFrameAndAForwardedKeyActsOnlyOnTheHost()
+    {
+        var uuid = Guid.NewGuid().ToString();
+        var host = new DeskSocket(); var seen = new ConcurrentQueue<JsonElement>();
+        host.Packet += p => seen.Enqueue(p.Clone());
+        int Count(string type) => seen.Count(p => p.GetProperty("type").GetString() == type);
+        Task.Run(() => host.Connect(RelayRoute.IranRelay, uuid, uuid + ".1.host")).Wait();
+        using var viewer = new RemoteViewerForm("1234567890", uuid, RelayRoute.IranRelay, "viewer-token");
+        _ = viewer.Handle;
+        var connecting = viewer.Connect(); Pump(() => connecting.IsCompleted);
+        Task.Run(() => host.SendJson(new { type = "accept", grantControl = true })).Wait();
+        Pump(() => Count("quality") > 0);
+        void Send(Func<Task> frame) { var acks = Count("frame-ack"); Task.Run(frame).Wait(); Pump(() => Count("frame-ack") > acks); }
+        var whole = new Rectangle(0, 0, 64, 64);
+        Send(() => host.SendTileFrame(Picture(Color.Red), 1, whole, whole.Size, 1_000_000));
+        Send(() => host.SendFrame(Picture(Color.Lime), 2));
+        Send(() => host.SendTileFrame(Picture(Color.Blue), 3, whole, whole.Size, 1_000_000));
+        T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
+        Assert.Equal(Color.Blue.ToArgb(), ((Bitmap)Field<PictureBox>(viewer, "display").Image).GetPixel(9, 9).ToArgb());
+        // A send already under way on the socket makes the forwarded key wait for its turn.
+        var sending = Field<SemaphoreSlim>(Field<DeskSocket>(viewer, "socket"), "sendLock");
+        Pump(() => sending.CurrentCount == 1); sending.Wait();
+        var press = new KeyEventArgs(Keys.Enter);
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(viewer, new object[] { press });
+        Assert.True(press.SuppressKeyPress);
+        sending.Release();
+        Pump(() => Count("input") > 0);
+        Assert.Contains(seen, p => p.GetProperty("type").GetString() == "input" && p.GetProperty("code").GetInt32() == (int)Keys.Enter);
+        Task.Run(() => host.DisposeAsync().AsTask()).Wait();
     }
 }
 
