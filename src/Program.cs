@@ -198,8 +198,8 @@ public sealed partial class MainForm : Form
         await RefreshToken();
         Log(host?.IsOpen == true ? "اتصال مجدد WebSocket برقرار شد؛ منتظر pong" : "اتصال مجدد ناموفق؛ تلاش خودکار ادامه دارد");
         }
-        catch (Exception ex) when (ex is not OperationCanceledException) { Log("Reconnect: " + ex.GetType().Name); }
         catch (OperationCanceledException) { }
+        catch (Exception ex) { Log("Reconnect: " + ex.GetType().Name); }
         finally { reconnectLock.Release(); }
     }
 
