@@ -270,7 +270,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private async Task CaptureLoop(CancellationToken ct)
     {
-        if (isSending) return; isSending = true; int failures = 0; byte[] priorFrame = null; DateTime lastStill = DateTime.MinValue;
+        if (isSending) return; isSending = true; int failures = 0; byte[] priorFrame = null; DateTime lastFrameSentAt = DateTime.MinValue;
         try
         {
             if (peerCapabilities != null)
@@ -301,10 +301,10 @@ public sealed partial class MainForm : Form
                     // failure and so on.
                     if (frame.Length > 225_000) { if (++failures % 12 == 1) Log("تصویر بیش از سقف رله؛ " + frame.Length + " بایت"); await Task.Delay(300, ct); continue; }
                     // Send a frame even when the desktop is temporarily unchanged.
-                    if (priorFrame != null && frame.AsSpan().SequenceEqual(priorFrame) && (DateTime.UtcNow - lastStill).TotalSeconds < 3) { await Task.Delay(170, ct); continue; }
-                    // priorFrame and lastStill change only when a frame goes out, so an unchanged
+                    if (priorFrame != null && frame.AsSpan().SequenceEqual(priorFrame) && (DateTime.UtcNow - lastFrameSentAt).TotalSeconds < 3) { await Task.Delay(170, ct); continue; }
+                    // priorFrame and lastFrameSentAt change only when a frame goes out, so an unchanged
                     // desktop is resent about every 3 seconds.
-                    priorFrame = frame; lastStill = DateTime.UtcNow;
+                    priorFrame = frame; lastFrameSentAt = DateTime.UtcNow;
                     var sequence = ++nextFrameSequence;
                     // Sequence 0 is skipped on wraparound because it is the number used for
                     // unacknowledged frames.
@@ -356,17 +356,17 @@ public sealed partial class MainForm : Form
     {
         // The ID must be exactly ten ASCII digits with no leading zero, after converting digits
         // and removing spaces.
-        var alias = QuavofenDisplay.AsciiDigits(remoteId.Text.Trim()).Replace(" ", "");
-        if (alias.Length != 10 || alias[0] == '0' || !alias.All(char.IsAsciiDigit)) { MessageBox.Show("شناسه مقصد باید دقیقاً ۱۰ رقم لاتین باشد."); return; }
+        var targetId = QuavofenDisplay.AsciiDigits(remoteId.Text.Trim()).Replace(" ", "");
+        if (targetId.Length != 10 || targetId[0] == '0' || !targetId.All(char.IsAsciiDigit)) { MessageBox.Show("شناسه مقصد باید دقیقاً ۱۰ رقم لاتین باشد."); return; }
         if (!await VersionGate.CanConnectAsync(this, false)) return;
         if (!identity.Registered || string.IsNullOrWhiteSpace(token) || string.IsNullOrWhiteSpace(relay))
         { MessageBox.Show("ارتباط اینترنتی IxreVio آماده نیست. وضعیت شبکه و تنظیمات اتصال را بررسی کنید."); return; }
-        if (alias == identity.PublicId) { MessageBox.Show("اتصال به همان دستگاه مجاز نیست."); return; }
+        if (targetId == identity.PublicId) { MessageBox.Show("اتصال به همان دستگاه مجاز نیست."); return; }
         // A window whose title ends with this ID is brought forward instead of opening a
         // duplicate.
-        if (openSessions.Any(x => !x.IsDisposed && x.Text.EndsWith(alias, StringComparison.Ordinal))) { openSessions.First(x => !x.IsDisposed && x.Text.EndsWith(alias, StringComparison.Ordinal)).Activate(); return; }
+        if (openSessions.Any(x => !x.IsDisposed && x.Text.EndsWith(targetId, StringComparison.Ordinal))) { openSessions.First(x => !x.IsDisposed && x.Text.EndsWith(targetId, StringComparison.Ordinal)).Activate(); return; }
         string uuid;
-        try { uuid = await api.Resolve(identity, alias); }
+        try { uuid = await api.Resolve(identity, targetId); }
         catch (Exception ex) { Log("خطای یافتن مقصد: " + ex.Message); MessageBox.Show("دستگاه مقصد پیدا نشد یا مجاز نیست: " + ex.Message); return; }
         sessionLabel.Text = "در حال بررسی حضور دستگاه مقصد...";
 
@@ -390,14 +390,14 @@ public sealed partial class MainForm : Form
         sessionLabel.Text = "● دستگاه مقصد آنلاین است";
 
         // The callback gives the viewer window a way to fetch a fresh token from the API.
-        var viewerForm = new RemoteViewerForm(alias, uuid, selectedRelay, token, async () => (await api.Token(identity)).Token);
-        viewerForm.SessionConnected += () => { history.Record(alias, "remote", alias); RefreshRecentCards(); };
+        var viewerForm = new RemoteViewerForm(targetId, uuid, selectedRelay, token, async () => (await api.Token(identity)).Token);
+        viewerForm.SessionConnected += () => { history.Record(targetId, "remote", targetId); RefreshRecentCards(); };
         // Removing the window on close lets a later connect to the same ID open a new one.
-        viewerForm.SessionClosed += () => { openSessions.Remove(viewerForm); Log("پنجره اتصال " + alias + " بسته شد."); };
+        viewerForm.SessionClosed += () => { openSessions.Remove(viewerForm); Log("پنجره اتصال " + targetId + " بسته شد."); };
         openSessions.Add(viewerForm);
         viewerForm.Show();
         viewerForm.Connect();
-        Log("پنجره مستقل برای " + alias + " باز شد؛ منتظر تصویر واقعی");
+        Log("پنجره مستقل برای " + targetId + " باز شد؛ منتظر تصویر واقعی");
     }
     private void ViewerPacket(JsonElement p)
     {

@@ -28,7 +28,7 @@ public sealed partial class MainForm : Form
     /// Dispatches one file-transfer packet for either role; receivedByHost selects the host
     /// channel, otherwise the viewer socket. Replies to our own offer complete transferReady only
     /// when the id equals the pending transferId. An offer starts a consent prompt on the UI
-    /// thread. Chunk and end packets are processed only while a receiver stream is open and the
+    /// thread. Chunk and end packets are processed only while a receiving stream is open and the
     /// packet matches the accepted offer's channel and id.
     /// </summary>
     private void HandleFilePacket(JsonElement p, bool receivedByHost)
@@ -50,10 +50,10 @@ public sealed partial class MainForm : Form
         {
             // Do not create or open anything until the user accepts the offer.
             string name = Get(p, "name"); long size = (long)Num(p, "size"); string hash = Get(p, "sha256");
-            // Only one incoming transfer at a time: a pending prompt or an open receiver rejects
+            // Only one incoming transfer at a time: a pending prompt or an open receiving stream rejects
             // any new offer at once. An offer that fails the name, id, hash or size check against
             // MaxFileSize is also rejected.
-            if (receivingOfferPending || receiver is not null || !FileTransferSecurity.ValidOffer(name, id, hash, size, MaxFileSize))
+            if (receivingOfferPending || receivingStream is not null || !FileTransferSecurity.ValidOffer(name, id, hash, size, MaxFileSize))
             {
                 socket.SendJson(new { type = "file-reject", id = id });
                 return;
@@ -85,16 +85,16 @@ public sealed partial class MainForm : Form
                     receivingPath = Path.Combine(dir, DateTime.Now.ToString("yyyyMMdd-HHmmss-") + name);
                     // CreateNew throws if the .part file already exists rather than overwriting
                     // it. The catch below then aborts the receive and rejects the offer.
-                    receiver = new FileStream(receivingPath + ".part", FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                    receivingStream = new FileStream(receivingPath + ".part", FileMode.CreateNew, FileAccess.Write, FileShare.None);
                     receivingSize = size; receivingWritten = 0;
                     // Stored in lowercase; the final comparison ignores case in any event.
-                    receivingExpected = hash.ToLowerInvariant();
+                    receivingExpectedHash = hash.ToLowerInvariant();
                     // The id and channel are kept so FileTransferSecurity.Matches can tie later
                     // chunks to this offer.
                     receivingId = id; receivingChannel = socket;
                     // file-ready is sent only after the stream and all receiving fields are set.
                     // The sender waits for this reply before sending chunks, so its chunks find
-                    // the receiver ready.
+                    // the receiving stream ready.
                     await socket.SendJson(new { type = "file-ready", id = id });
                     Log("پذیرش دریافت فایل " + name);
                 }
@@ -110,7 +110,7 @@ public sealed partial class MainForm : Form
             }));
         }
         else if (type is not ("file-chunk" or "file-end")) return;
-        else if (receiver is null) return;
+        else if (receivingStream is null) return;
         else if (!FileTransferSecurity.Matches(receivingChannel, socket, receivingId, id)) { socket.SendJson(new { type = "file-reject", id = id }); return; }
         else if (type == "file-chunk")
         {
@@ -129,7 +129,7 @@ public sealed partial class MainForm : Form
                     throw new IOException("File larger than declared");
                 // The size check above runs first, so the .part file never grows past the declared
                 // size.
-                receiver.Write(bytes);
+                receivingStream.Write(bytes);
                 receivingWritten += bytes.Length;
             }
             catch (Exception ex) { AbortReceive(ex.GetType().Name); }
@@ -139,9 +139,9 @@ public sealed partial class MainForm : Form
             try
             {
                 // The stream is closed before hashing so all written bytes are on disk when read
-                // back. Setting receiver to null makes any later chunks for this transfer be
+                // back. Setting receivingStream to null makes any later chunks for this transfer be
                 // ignored.
-                receiver.Dispose(); receiver = null;
+                receivingStream.Dispose(); receivingStream = null;
                 // A short file aborts here, before the hash is computed.
                 if (receivingWritten != receivingSize) throw new IOException("Incomplete file");
 
@@ -151,7 +151,7 @@ public sealed partial class MainForm : Form
                 // on the offer. ToHexString gives uppercase text, so the comparison below ignores
                 // case.
                 var actual = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(temp)));
-                if (!string.Equals(actual, receivingExpected, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(actual, receivingExpectedHash, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("SHA-256 mismatch");
                 // overwrite is false, so an existing file with the final name makes Move throw,
                 // and the catch aborts the receive.
@@ -159,8 +159,8 @@ public sealed partial class MainForm : Form
                 string publishedName = Path.GetFileName(receivingPath);
                 Log("فایل سالم دریافت شد: " + receivingPath);
                 // Clears the receiving state so the next offer passes the check at the top;
-                // receiver is already null.
-                receivingPath = receivingExpected = receivingId = null; receivingChannel = null; receivingWritten = receivingSize = 0;
+                // receivingStream is already null.
+                receivingPath = receivingExpectedHash = receivingId = null; receivingChannel = null; receivingWritten = receivingSize = 0;
                 // file-done carries the published name, which the sender's branch above logs.
                 socket.SendJson(new { type = "file-done", id = id, name = publishedName });
             }

@@ -14,7 +14,7 @@ using System.Windows.Forms;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class di
+    private sealed partial class HomeLayout
     {
         internal void ArrangeHome()
         {
@@ -22,7 +22,7 @@ public sealed partial class MainForm : Form
             int width = Math.Max(430, canvas.ClientSize.Width - 24);
             int left = 12;
             hero.SetBounds(left, 10, width, 108);
-            yo();
+            arrangeHero();
             // Below 720 the cards stack, own at 132 and connect at 359; otherwise a width of 1000
             // gives half = 494, with connect at left 12 and own at 518.
             bool stacked = width < 720;
@@ -40,7 +40,7 @@ public sealed partial class MainForm : Form
                 own.SetBounds(left + half + gap, cardsTop, half, 215);
             }
             idFrame.SetBounds(17, 78, own.Width - 34, 58);
-            yl.publicIdLabel.SetBounds(6, 5, idFrame.Width - 12, 47);
+            owner.publicIdLabel.SetBounds(6, 5, idFrame.Width - 12, 47);
             copy.SetBounds(Math.Max(12, own.Width - 153), 146, 137, 34);
             shareNote.Location = new Point(Math.Max(12, own.Width - shareNote.Width - 17), 185);
             remoteField.SetBounds(16, 83, connect.Width - 32, 51);
@@ -52,32 +52,32 @@ public sealed partial class MainForm : Form
             // the side-by-side row (347 + 19 = 366).
             int recentTop = stacked ? cardsTop + 469 : cardsTop + 234;
             Control? heading = canvas.Controls.Find("RecentHeading", false).FirstOrDefault();
-            if (yl.historySearch != null)
+            if (owner.historySearch != null)
             {
                 // The search box is a third of the width held between 160 and 235, so 600 gives
                 // 200; the heading starts 20 past it and takes the rest, at least 120.
                 int searchWidth = Math.Min(235, Math.Max(160, width / 3));
-                yl.historySearchFrame?.SetBounds(left + 4, recentTop + 4, searchWidth, 36);
-                yl.historySearchFrame?.BringToFront();
+                owner.historySearchFrame?.SetBounds(left + 4, recentTop + 4, searchWidth, 36);
+                owner.historySearchFrame?.BringToFront();
                 heading?.SetBounds(left + searchWidth + 20, recentTop, Math.Max(120, width - searchWidth - 20), 36);
             }
 
             int cardsY = recentTop + 49;
             int cardsHeight = 178;
-            if (yl.recentCards != null)
+            if (owner.recentCards != null)
             {
                 // Cards are rebuilt only when the width really changed, since the column count
                 // depends on it.
-                bool widthChanged = yl.recentCards.Width != width;
-                yl.recentCards.SetBounds(left, cardsY, width, Math.Max(165, yl.recentCards.Height));
-                if (widthChanged) yl.RefreshRecentCards();
+                bool widthChanged = owner.recentCards.Width != width;
+                owner.recentCards.SetBounds(left, cardsY, width, Math.Max(165, owner.recentCards.Height));
+                if (widthChanged) owner.RefreshRecentCards();
                 // One column per 185 pixels after 15 of padding, and rows for the entry count held
                 // between 1 and 120: a width of 1000 gives 5 columns, and 12 entries give 3 rows
                 // and a height of 518.
                 int columns = Math.Max(1, (width - 15) / 185);
-                int rows = (Math.Min(Math.Max(1, yl.history.Entries.Count), 120) + columns - 1) / columns;
+                int rows = (Math.Min(Math.Max(1, owner.history.Entries.Count), 120) + columns - 1) / columns;
                 cardsHeight = Math.Max(169, rows * 170 + 8);
-                yl.recentCards.Height = cardsHeight;
+                owner.recentCards.Height = cardsHeight;
             }
 
             int lanTop = cardsY + cardsHeight + 14;
@@ -90,7 +90,7 @@ public sealed partial class MainForm : Form
             int activityTop = lanTop + 171;
             activityCard.SetBounds(left, activityTop, width, 99);
             activityTitle.Location = new Point(Math.Max(8, width - activityTitle.Width - 15), 6);
-            yl.activityPreview.SetBounds(14, 30, width - 28, 59);
+            owner.activityPreview.SetBounds(14, 30, width - 28, 59);
             // The canvas ends 13 pixels below the activity card, so the whole layout fits inside
             // it.
             canvas.Height = activityTop + 112;
@@ -111,11 +111,11 @@ public sealed partial class MainForm : Form
 
         internal async void CopyPublicId(object sender, EventArgs e)
         {
-            string id = yl.identity.PublicId;
+            string id = owner.identity.PublicId;
             // Copies only a ten-digit ID with no leading zero, the same form ParseStored requires.
             if (!Regex.IsMatch(id, "^[1-9][0-9]{9}$"))
             {
-                yl.Log("شناسه دستگاه معتبر نیست؛ کپی انجام نشد");
+                owner.Log("شناسه دستگاه معتبر نیست؛ کپی انجام نشد");
                 MessageBox.Show("شناسه ۱۰ رقمی دستگاه معتبر نیست.", "کپی شناسه", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
@@ -128,7 +128,7 @@ public sealed partial class MainForm : Form
             {
                 if (await SafeClipboard.CopyTextAsync(id))
                 {
-                    yl.Log("شناسه ۱۰ رقمی در کلیپ\u200Cبورد قرار گرفت");
+                    owner.Log("شناسه ۱۰ رقمی در کلیپ\u200Cبورد قرار گرفت");
                     string prior = button.Text;
                     button.Text = "✓ کپی شد";
                     // After 1.3 seconds the old caption is posted back to the UI thread, unless
@@ -136,12 +136,12 @@ public sealed partial class MainForm : Form
                     _ = Task.Run(async () =>
                     {
                         await Task.Delay(1300);
-                        if (!yl.IsDisposed) yl.BeginInvoke(() => { button.Text = prior; });
+                        if (!owner.IsDisposed) owner.BeginInvoke(() => { button.Text = prior; });
                     });
                 }
                 else
                 {
-                    yl.Log("کپی شناسه: کلیپ\u200Cبورد توسط برنامه دیگری قفل است");
+                    owner.Log("کپی شناسه: کلیپ\u200Cبورد توسط برنامه دیگری قفل است");
                     // When the copy reports failure, a fixed-size dialog shows the ID in a
                     // read-only box that is focused and fully selected on Shown, so Ctrl+C copies
                     // it at once.
@@ -161,7 +161,7 @@ public sealed partial class MainForm : Form
                     manual.Controls.Add(valueBox);
                     manual.Controls.Add(hint);
                     manual.Shown += (_, _) => { valueBox.Focus(); valueBox.SelectAll(); };
-                    manual.ShowDialog(yl);
+                    manual.ShowDialog(owner);
                 }
             }
             finally
@@ -170,7 +170,7 @@ public sealed partial class MainForm : Form
             }
         }
 
-        internal async void ConnectClicked(object sender, EventArgs e) => await yl.ConnectViewer();
+        internal async void ConnectClicked(object sender, EventArgs e) => await owner.ConnectViewer();
     }
 
     private sealed class RecentSection

@@ -23,13 +23,13 @@ public sealed partial class MainForm : Form
     private TaskCompletionSource<bool>? transferReady;
     private string? transferId;
     private string? receivingPath;
-    private string? receivingExpected;
+    private string? receivingExpectedHash;
     private string? receivingId;
     private DeskSocket? receivingChannel;
     private bool receivingOfferPending;
     private long receivingSize;
     private long receivingWritten;
-    private FileStream? receiver;
+    private FileStream? receivingStream;
     private readonly ConnectionHistory history = ConnectionHistory.Load();
     private FlowLayoutPanel? recentCards;
     private TextBox? historySearch;
@@ -152,13 +152,13 @@ public sealed partial class MainForm : Form
     private void AbortReceive(string reason)
     {
         Log("دریافت فایل لغو شد: " + reason);
-        try { receiver?.Dispose(); } catch { }
-        receiver = null;
+        try { receivingStream?.Dispose(); } catch { }
+        receivingStream = null;
         // The stream is disposed first so its handle is released before the ".part" file is
         // deleted.
         try { if (receivingPath != null) File.Delete(receivingPath + ".part"); } catch { }
         receivingPath = null;
-        receivingExpected = null;
+        receivingExpectedHash = null;
         receivingId = null;
         receivingChannel = null;
         receivingWritten = 0;
@@ -303,14 +303,14 @@ public sealed partial class MainForm : Form
                 Width = width, Height = 162, Margin = new Padding(5),
                 FillColor = Color.FromArgb(27, 34, 47), StrokeColor = Color.FromArgb(62, 72, 90), CornerRadius = 14
             };
-            var photo = new Panel { Left = 1, Top = 1, Width = width - 2, Height = 83, BackColor = accent };
-            photo.Controls.Add(new Label
+            var banner = new Panel { Left = 1, Top = 1, Width = width - 2, Height = 83, BackColor = accent };
+            banner.Controls.Add(new Label
             {
                 Text = isLan ? "⌁" : "⊞", Left = 8, Top = 5, Width = width - 16, Height = 52,
                 TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI Symbol", 30),
                 ForeColor = Color.White, BackColor = Color.Transparent
             });
-            photo.Controls.Add(new Label
+            banner.Controls.Add(new Label
             {
                 Text = QuavofenDisplay.FaDigits(entry.DisplayName), AutoEllipsis = true,
                 Left = 8, Top = 57, Width = width - 16, Height = 20, BackColor = Color.Transparent,
@@ -380,7 +380,7 @@ public sealed partial class MainForm : Form
             // with the same key but another kind.
             menu.Items.Add("حذف از فهرست", null, (_, _) => { history.Forget(entry.Key, entry.Kind); RefreshRecentCards(); });
             card.ContextMenuStrip = menu; card.Disposed += (_, _) => menu.Dispose();
-            card.Controls.Add(photo); card.Controls.Add(code); card.Controls.Add(meta);
+            card.Controls.Add(banner); card.Controls.Add(code); card.Controls.Add(meta);
             card.Controls.Add(connectButton); card.Controls.Add(star);
             panel.Controls.Add(card);
         }
@@ -419,7 +419,7 @@ public sealed partial class MainForm : Form
     /// Builds a flat auto-sized button at least 105×37; the outline variant uses a pale background
     /// with ink text, the default uses the blue fill with white text.
     /// </summary>
-    private Button Button(string txt, EventHandler onclick, bool outline = false)
+    private Button MakeButton(string txt, EventHandler onclick, bool outline = false)
     {
         var button = new Button
         {
@@ -436,14 +436,14 @@ public sealed partial class MainForm : Form
     /// Auto-sized label in the shared font family; colour defaults to a dark blue-grey when none is
     /// given.
     /// </summary>
-    private static Label L(string title, int size = 10, bool bold = false, Color? color = null) =>
+    private static Label MakeLabel(string title, int size = 10, bool bold = false, Color? color = null) =>
         new Label
         { Text = title, Font = new Font(FontBook.Family, size, bold ? FontStyle.Bold : FontStyle.Regular), AutoSize = true, ForeColor = color ?? Color.FromArgb(32, 48, 73), Margin = new Padding(6, 9, 6, 9) };
 
     /// <summary>
     /// White panel docked to the top with equal padding on all sides.
     /// </summary>
-    private static Panel P(int padding = 18) => new Panel { BackColor = Color.White, Padding = new Padding(padding), Dock = DockStyle.Top };
+    private static Panel MakePanel(int padding = 18) => new Panel { BackColor = Color.White, Padding = new Padding(padding), Dock = DockStyle.Top };
 
     /// <summary>
     /// Top-docked fixed-height row that places controls right to left without wrapping.

@@ -177,8 +177,8 @@ public sealed partial class MainForm : Form
         SetRelayIndicator(false);
         // Hosting over the LAN channel or the standby socket does not depend on the primary
         // socket, so the policy can keep that session.
-        bool hostToolActive = hostAccepted && activeChannel is not null && (ReferenceEquals(activeChannel, lanChannel) || ReferenceEquals(activeChannel, standbyHost));
-        if (RelaySessionPolicy.EndRelaySession(hostAccepted, hostToolActive))
+        bool sessionOnLanOrStandby = hostAccepted && activeChannel is not null && (ReferenceEquals(activeChannel, lanChannel) || ReferenceEquals(activeChannel, standbyHost));
+        if (RelaySessionPolicy.EndRelaySession(hostAccepted, sessionOnLanOrStandby))
         {
             MarkReconnectWindow();
             hostAccepted = false;
