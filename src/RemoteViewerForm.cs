@@ -303,7 +303,7 @@ sealed class RemoteViewerForm : Form
         drop = MakeButton("قطع", Color.FromArgb(143,48,62), async (_, _) => await EndSession());
         // The same toolbar controls are added here; a WinForms control has one parent, so adding
         // them moves them out of the earlier strip.
-        var toolsScroll = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, WrapContents = true, AutoScroll = false, BackColor = Color.FromArgb(29,39,54), Padding = new Padding(8,3,8,2) };
+        var wrappedTools = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, WrapContents = true, AutoScroll = false, BackColor = Color.FromArgb(29,39,54), Padding = new Padding(8,3,8,2) };
         quality.Width = 128;
         qualityLabel.Text = "وضوح"; qualityLabel.Margin = new Padding(6, 9, 3, 0);
         fit.Text = "اندازه تصویر"; fit.Width = 98;
@@ -311,16 +311,16 @@ sealed class RemoteViewerForm : Form
         maximize.Text = "تمام\u200Cصفحه"; maximize.Width = 104;
         chatButton.Text = "گفت\u200Cوگو"; chatButton.Width = 86;
         reconnectButton.Text = "اتصال مجدد"; reconnectButton.Width = 103;
-        toolsScroll.Controls.Add(qualityLabel);
-        toolsScroll.Controls.Add(quality);
-        toolsScroll.Controls.Add(fit);
-        toolsScroll.Controls.Add(pixelButton);
-        toolsScroll.Controls.Add(maximize);
-        toolsScroll.Controls.Add(chatButton);
-        toolsScroll.Controls.Add(reconnectButton);
+        wrappedTools.Controls.Add(qualityLabel);
+        wrappedTools.Controls.Add(quality);
+        wrappedTools.Controls.Add(fit);
+        wrappedTools.Controls.Add(pixelButton);
+        wrappedTools.Controls.Add(maximize);
+        wrappedTools.Controls.Add(chatButton);
+        wrappedTools.Controls.Add(reconnectButton);
         // From here the tools variable refers to the wrapping panel, which Layout sizes and hides
         // when folded.
-        tools = toolsScroll;
+        tools = wrappedTools;
         floating.Controls.Add(tools);
         floating.Controls.Add(toolTitle);
         // The status indicator is moved from the old top bar into the floating panel and shrunk to
@@ -493,12 +493,12 @@ sealed class RemoteViewerForm : Form
         // Sends nothing before acceptance; the accept handler calls this once the session is
         // granted.
         if (!accepted || !socket.IsOpen) return;
-        int[] edge = { 1280, 1920, 2560, 3840 };
-        int[] compression = { 68, 88, 91, 91 };
+        int[] widths = { 1280, 1920, 2560, 3840 };
+        int[] jpegQualities = { 68, 88, 91, 91 };
         // A SelectedIndex of -1 clamps to 0. Example: index 2 sends width 2560 with JPEG quality
         // 91.
         int index = Math.Clamp(quality.SelectedIndex, 0, 3);
-        try { await socket.SendJson(new { type = "quality", width = edge[index], jpeg = compression[index] }); }
+        try { await socket.SendJson(new { type = "quality", width = widths[index], jpeg = jpegQualities[index] }); }
         catch (Exception ex) { SafeUI(() => History("کیفیت تصویر: " + ex.Message)); }
     }
 
@@ -839,12 +839,12 @@ sealed class RemoteViewerForm : Form
                         double yScale = stretched ? display.Height / (double)dimensions.Height : scale;
                         double originX = stretched ? 0 : (display.Width - dimensions.Width * scale) / 2;
                         double originY = stretched ? 0 : (display.Height - dimensions.Height * yScale) / 2;
-                        var exact = Rectangle.FromLTRB(
+                        var repaintArea = Rectangle.FromLTRB(
                             (int)Math.Floor(originX + rect.Left * scale) - 3,
                             (int)Math.Floor(originY + rect.Top * yScale) - 3,
                             (int)Math.Ceiling(originX + rect.Right * scale) + 3,
                             (int)Math.Ceiling(originY + rect.Bottom * yScale) + 3);
-                        display.Invalidate(exact);
+                        display.Invalidate(repaintArea);
                     }
                     lastFrameWidth = dimensions.Width;
                     lastFrameHeight = dimensions.Height;
@@ -983,9 +983,9 @@ sealed class RemoteViewerForm : Form
         pulseWatch.Tick += (_,_) =>
         {
             if (disconnectCard?.Visible != true) return;
-            // Ticks divided by 10000 give milliseconds, so the phase steps every 400 ms through 0
-            // to 3, showing 1 to 4 dots. The stopped message is left as is.
-            int phase = (int)((DateTime.UtcNow.Ticks / 10000L / 400L) % 4);
+            // Ticks divided by TicksPerMillisecond give milliseconds, so the phase steps every 400 ms
+            // through 0 to 3, showing 1 to 4 dots. The stopped message is left as is.
+            int phase = (int)((DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond / 400L) % 4);
             if (connectionPulse != null && !connectionPulse.Text.Contains("متوقف"))
                 connectionPulse.Text = "در حال بازیابی ارتباط" + new string('·',phase+1);
         };

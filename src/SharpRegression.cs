@@ -52,12 +52,12 @@ internal static class SharpRegression
         using Bitmap reconstruction = new(2560, 1440, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
         // Used as a stack: the right or bottom half is pushed first, so the left or top half is
         // processed next, depth-first.
-        Stack<Rectangle> queue = new();
-        queue.Push(new(0, 0, 2560, 1440));
+        Stack<Rectangle> pendingRegions = new();
+        pendingRegions.Push(new(0, 0, 2560, 1440));
         int tiles = 0, largest = 0, total = 0;
-        while (queue.Count > 0)
+        while (pendingRegions.Count > 0)
         {
-            Rectangle bounds = queue.Pop();
+            Rectangle bounds = pendingRegions.Pop();
             byte[] tile = DeltaCapture.EncodeRegion(source, bounds, 950_000, 90, true);
             if (tile.Length == 0)
             {
@@ -67,16 +67,16 @@ internal static class SharpRegression
                 if (bounds.Width >= bounds.Height && bounds.Width > 1)
                 {
                     int width = bounds.Width / 2;
-                    queue.Push(new(bounds.X + width, bounds.Y, bounds.Width - width, bounds.Height));
-                    queue.Push(new(bounds.X, bounds.Y, width, bounds.Height));
+                    pendingRegions.Push(new(bounds.X + width, bounds.Y, bounds.Width - width, bounds.Height));
+                    pendingRegions.Push(new(bounds.X, bounds.Y, width, bounds.Height));
                 }
                 else
                 {
                     int height = bounds.Height / 2;
                     if (height == 0)
                         throw new Exception("tile division stopped");
-                    queue.Push(new(bounds.X, bounds.Y + height, bounds.Width, bounds.Height - height));
-                    queue.Push(new(bounds.X, bounds.Y, bounds.Width, height));
+                    pendingRegions.Push(new(bounds.X, bounds.Y + height, bounds.Width, bounds.Height - height));
+                    pendingRegions.Push(new(bounds.X, bounds.Y, bounds.Width, height));
                 }
                 continue;
             }
