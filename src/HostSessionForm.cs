@@ -29,7 +29,7 @@ internal sealed class HostSessionForm : Form
         Text = "IxreVio — جلسه فعال"; StartPosition = FormStartPosition.CenterScreen; MinimumSize = new(450, 340); Size = new(510, 440);
         BackColor = Color.FromArgb(28, 36, 50); ForeColor = Color.White; Font = new (FontBook.Family, 11F); RightToLeft = RightToLeft.Yes;
 
-        var title = new Label { Dock = DockStyle.Top, Height = 43, Text = $"جلسه اتصال فعال", Font = new(FontBook.Family, 12, FontStyle.Bold) };
+        var title = new Label { Dock = DockStyle.Top, Height = 43, Text = "جلسه اتصال فعال", Font = new(FontBook.Family, 12, FontStyle.Bold) };
         state.Text = "● متصل"; activity.Visible = false;
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 52 };
         var send = new Button { Text = "ارسال", Dock = DockStyle.Left, Width = 110, BackColor = Color.FromArgb(255, 113, 51) };

@@ -238,10 +238,10 @@ public sealed partial class MainForm : Form
         var sentTimes = new Queue<DateTime>();
         // The LAN channel or the named relay host get a 950000-byte per-tile limit; any other
         // relay gets 230000. The flag is also passed to the encoder.
-        bool isIranRelay = ReferenceEquals(activeChannel, lanChannel) ||
+        bool highCapacityLink = ReferenceEquals(activeChannel, lanChannel) ||
             (Uri.TryCreate(relay, UriKind.Absolute, out var relayUri) &&
             relayUri.Host.Equals(new Uri(RelayRoute.IranRelay).Host, StringComparison.OrdinalIgnoreCase));
-        int maximumBytes = isIranRelay ? 950_000 : 230_000;
+        int maximumBytes = highCapacityLink ? 950_000 : 230_000;
         try
         {
             while (hostAccepted && peerSupportsTileFrames && HostChannel?.IsOpen == true && !ct.IsCancellationRequested)
@@ -249,9 +249,8 @@ public sealed partial class MainForm : Form
                 Bitmap? snapshot = null;
                 try
                 {
-                    int targetWidth = captureWidth;
                     int quality = captureQuality;
-                    snapshot = DeltaCapture.Snapshot(targetWidth);
+                    snapshot = DeltaCapture.Snapshot(captureWidth);
 
                     // A full frame is sent when there is no previous snapshot, the size changed,
                     // or 240 seconds have passed since the last full frame.
@@ -286,7 +285,7 @@ public sealed partial class MainForm : Form
                     {
                         ct.ThrowIfCancellationRequested();
                         var tile = pending.Pop();
-                        var encoded = DeltaCapture.EncodeRegion(snapshot, tile, maximumBytes, quality, isIranRelay);
+                        var encoded = DeltaCapture.EncodeRegion(snapshot, tile, maximumBytes, quality, highCapacityLink);
                         // An empty encoding is treated as too large for maximumBytes, and the tile
                         // is split along its longer side and tried again.
                         if (encoded.Length == 0)
