@@ -197,9 +197,8 @@ internal static class QuavofenCommercialUi
             int x = 105;
             foreach (Button icon in icons)
             {
-                Control control = icon;
-                control.SetBounds(x, 3, 28, 27);
-                control.Visible = x + 32 < copyright.Left - 4;
+                icon.SetBounds(x, 3, 28, 27);
+                icon.Visible = x + 32 < copyright.Left - 4;
                 x += 31;
             }
         }

@@ -51,8 +51,7 @@ internal sealed class QuavofenCompactSettingsDialog : Form
             {
                 // CreateControls is called again on every click rather than reusing an earlier
                 // result.
-                var control = section.CreateControls();
-                _page.SetContent(control);
+                _page.SetContent(section.CreateControls());
                 foreach (Control item in _navigation.Controls) item.BackColor = item == button ? Color.FromArgb(75, 49, 37) : QuavofenCommercialUi.Surface;
             };
             _navigation.Controls.Add(button);

@@ -14,7 +14,7 @@ internal sealed class QuavofenSlimScrollBar : Control
     /// <summary>
     /// Both heights are kept at 1 or more, so the ratios below never divide by zero.
     /// </summary>
-    private int _content = 1, _value, _viewport = 1;
+    private int _contentHeight = 1, _value, _viewportHeight = 1;
     private bool _dragging;
     private int _dragOffset;
 
@@ -29,12 +29,12 @@ internal sealed class QuavofenSlimScrollBar : Control
 
     internal event EventHandler? ValueChanged;
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    internal int Value { get => _value; set { int next = Math.Clamp(value, 0, Math.Max(0, _content - _viewport)); if (_value == next) return; _value = next; Invalidate(); ValueChanged?.Invoke(this, EventArgs.Empty); } }
+    internal int Value { get => _value; set { int next = Math.Clamp(value, 0, Math.Max(0, _contentHeight - _viewportHeight)); if (_value == next) return; _value = next; Invalidate(); ValueChanged?.Invoke(this, EventArgs.Empty); } }
     internal void SetMetrics(int contentHeight, int viewportHeight)
     {
         // Reassigning Value reclamps it: a value of 550, with content cut to 500 and a viewport of
         // 400, becomes 100 and raises ValueChanged.
-        _content = Math.Max(1, contentHeight); _viewport = Math.Max(1, viewportHeight); Value = _value; Invalidate();
+        _contentHeight = Math.Max(1, contentHeight); _viewportHeight = Math.Max(1, viewportHeight); Value = _value; Invalidate();
     }
 
     private Rectangle Thumb
@@ -42,14 +42,14 @@ internal sealed class QuavofenSlimScrollBar : Control
         get
         {
             // When everything fits, the thumb fills the whole bar.
-            if (_content <= _viewport)
+            if (_contentHeight <= _viewportHeight)
                 return new(0, 0, Width, Height);
             // Thumb height follows the visible share, at least 28 and no taller than the bar. A
             // bar of height 200 with viewport 400 and content 1000 gives a thumb of 80 and travel
             // of 120, so value 300 puts its top at 60. Long arithmetic keeps the products from
             // overflowing.
-            int height = Math.Max(1, Math.Min(Height, Math.Max(28, (int)((long)Height * _viewport / _content))));
-            int travel = Math.Max(0, Height - height), top = (int)((long)_value * travel / Math.Max(1, _content - _viewport));
+            int height = Math.Max(1, Math.Min(Height, Math.Max(28, (int)((long)Height * _viewportHeight / _contentHeight))));
+            int travel = Math.Max(0, Height - height), top = (int)((long)_value * travel / Math.Max(1, _contentHeight - _viewportHeight));
             return new(1, top, Math.Max(1, Width - 2), height);
         }
     }
@@ -93,11 +93,11 @@ internal sealed class QuavofenSlimScrollBar : Control
         {
             case Keys.Up: Value -= 35; break;
             case Keys.Down: Value += 35; break;
-            case Keys.PageUp: Value -= _viewport; break;
-            case Keys.PageDown: Value += _viewport; break;
+            case Keys.PageUp: Value -= _viewportHeight; break;
+            case Keys.PageDown: Value += _viewportHeight; break;
             case Keys.Home: Value = 0; break;
             // The setter clamps, so End gives 0 when the content fits.
-            case Keys.End: Value = _content - _viewport; break;
+            case Keys.End: Value = _contentHeight - _viewportHeight; break;
             default: base.OnKeyDown(e); return;
         }
         e.Handled = true;
@@ -109,6 +109,6 @@ internal sealed class QuavofenSlimScrollBar : Control
         int top = Math.Clamp(y - _dragOffset, 0, travel);
         // This reverses Thumb's mapping: with travel 120 and range 600, a top of 60 gives value
         // 300.
-        Value = (int)((long)top * Math.Max(0, _content - _viewport) / travel);
+        Value = (int)((long)top * Math.Max(0, _contentHeight - _viewportHeight) / travel);
     }
 }

@@ -7,14 +7,14 @@ namespace IxreVio;
 
 internal static class SessionPermissions
 {
-    internal static bool Allows(string message, bool canControl, bool canClipboard, bool canFiles)
+    internal static bool Allows(string type, bool canControl, bool canClipboard, bool canFiles)
     {
-        return message switch
+        return type switch
         {
             "input" => canControl,
             "clipboard" => canClipboard,
             "clipboard-paste" => canControl && canClipboard,
-            _ when message.StartsWith("file-", StringComparison.Ordinal) => canFiles,
+            _ when type.StartsWith("file-", StringComparison.Ordinal) => canFiles,
             _ => true
         };
     }
