@@ -178,7 +178,7 @@ public sealed partial class MainForm : Form
         // Hosting over the LAN channel or the standby socket does not depend on the primary
         // socket, so the policy can keep that session.
         bool sessionOnLanOrStandby = hostAccepted && activeChannel is not null && (ReferenceEquals(activeChannel, lanChannel) || ReferenceEquals(activeChannel, standbyHost));
-        if (RelaySessionPolicy.EndRelaySession(hostAccepted, sessionOnLanOrStandby))
+        if (RelaySessionPolicy.ShouldEndRelaySession(hostAccepted, sessionOnLanOrStandby))
         {
             MarkReconnectWindow();
             hostAccepted = false;

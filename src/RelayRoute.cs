@@ -149,15 +149,15 @@ internal static class RelayRoute
         // The refresh runs before the mode checks, so forced modes also keep IranAvailable
         // current.
         await RefreshIranAvailability();
-        var iran = (Ok: IranAvailable, RttMilliseconds: 0L);
+        bool iranOk = IranAvailable;
         if (prefs.RelayMode == "iran") return IranRelay; if (prefs.RelayMode == "cloudflare") return CloudflareRelay;
         if (CloudflareCoolingDown) return IranRelay;
         var cloudflare = await ProbeAsync(CloudflareRelay);
         // Example: CloudflareRelay answers in 3000 ms. If Iran is available, IranRelay wins;
         // otherwise the slow CloudflareRelay is still chosen. When neither answers, IranRelay is
         // returned.
-        if (cloudflare.Ok && (cloudflare.RttMilliseconds <= CloudflareHealthyRttMs || !iran.Ok)) return CloudflareRelay;
-        if (iran.Ok) return IranRelay;
+        if (cloudflare.Ok && (cloudflare.RttMilliseconds <= CloudflareHealthyRttMs || !iranOk)) return CloudflareRelay;
+        if (iranOk) return IranRelay;
         return cloudflare.Ok ? CloudflareRelay : IranRelay;
     }
 }

@@ -1,5 +1,6 @@
 /*
- * Ends a relay session only when the host accepted and the session isn't LAN.
+ * Says to end a relay session only when the host accepted and the session runs neither on the
+ * LAN channel nor on the standby socket.
  */
 namespace IxreVio;
 
@@ -8,6 +9,6 @@ namespace IxreVio;
 /// </summary>
 internal static class RelaySessionPolicy
 {
-    internal static bool EndRelaySession(bool hostAccepted, bool isLanSession)
-        => hostAccepted && !isLanSession;
+    internal static bool ShouldEndRelaySession(bool hostAccepted, bool sessionOnLanOrStandby)
+        => hostAccepted && !sessionOnLanOrStandby;
 }
