@@ -54,7 +54,7 @@ public class CoreTests
         Assert.Equal("127.0.0.1:39455", reloaded.Entries.First().Key);
         using var form = new MainForm(DeviceIdentity.Load(), new ApprovedControlApi());
         var grid = form.Controls.Find("RecentCardGrid", true).Single();
-        string Texts(System.Windows.Forms.Control c) => c.Text + string.Concat(c.Controls.Cast<System.Windows.Forms.Control>().Select(Texts));
+        string Texts(System.Windows.Forms.Control c) => string.Concat(NetworkTests.Descendants(c).Select(x => x.Text));
         Assert.Contains(QuavofenDisplay.FaDigits("1234567890"), Texts(grid));
         form.Controls.Find("HistoryFilter", true).Single().Text = "39455";
         Assert.DoesNotContain(QuavofenDisplay.FaDigits("1234567890"), Texts(grid));

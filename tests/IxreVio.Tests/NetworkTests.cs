@@ -108,7 +108,7 @@ public class NetworkTests
         Call("StopLanListener");
     }
 
-    private static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
+    internal static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 
     private static void Pump(Func<bool> done)
     {
